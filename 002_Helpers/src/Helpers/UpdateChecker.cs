@@ -1,0 +1,7 @@
+namespace Secure_Web_Browser.Helpers {
+  public enum UpdateResult {
+    NoUpdate,
+    UpdatedLive,
+    UpdatedRestartNeeded
+  }
+}
