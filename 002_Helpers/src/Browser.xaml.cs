@@ -150,7 +150,7 @@ namespace Secure_Web_Browser
 
         private void ConfigureWebView()
         {
-            webview_browser.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested1;
+            webview_browser.CoreWebView2.NewWindowRequested += (_, e) => WebViewSetup.HandleNewWindowRequested(this, webview_browser, e);
 
             webview_browser.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             webview_browser.CoreWebView2.Settings.AreDevToolsEnabled = false;
