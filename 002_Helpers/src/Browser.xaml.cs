@@ -95,7 +95,7 @@ namespace Secure_Web_Browser
             InitializeComponent();
             _overlay = new BrowserOverlay(this, webview_browser, NavPopup, ZoomPopup, ZoomText);
             // No InitializeWebView here: the popup's webview gets its first navigation from the
-            // parent in CoreWebView2_NewWindowRequested1.
+            // parent in CoreWebView2_NewWindowRequested.
             HookNavigationKeys();
             URL = ReadStartUrl();
         }
@@ -194,7 +194,7 @@ namespace Secure_Web_Browser
         /// </summary>
         internal CoreWebView2 CoreView => webview_browser.CoreWebView2;
 
-        private async void CoreWebView2_NewWindowRequested1(object sender, CoreWebView2NewWindowRequestedEventArgs e)
+        private async void CoreWebView2_NewWindowRequested(object sender, CoreWebView2NewWindowRequestedEventArgs e)
         {
             var deferral = e.GetDeferral();
             try

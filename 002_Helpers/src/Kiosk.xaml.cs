@@ -110,7 +110,7 @@ namespace Secure_Web_Browser
             };
         }
 
-        private async void CoreWebView2_NewWindowRequested1(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
+        private async void CoreWebView2_NewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
         {
             var deferral = e.GetDeferral();
             try
