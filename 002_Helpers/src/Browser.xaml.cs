@@ -244,8 +244,7 @@ namespace Secure_Web_Browser
 
             URL = data["Settings"]["URL"];
 
-            Uri uri = new Uri(URL);
-            webview_browser.Source = uri;
+            webview_browser.Source = new Uri(URL);
 
         }
 
@@ -312,8 +311,8 @@ namespace Secure_Web_Browser
             if (nCode >= 0)
             {
                 int vkCode = Marshal.ReadInt32(lParam);
-                bool isDown = (int)wParam == WM_KEYDOWN || (int)wParam == WM_SYSKEYDOWN;
-                bool isUp = (int)wParam == WM_KEYUP || (int)wParam == WM_SYSKEYUP;
+                bool isDown = wParam == WM_KEYDOWN || wParam == WM_SYSKEYDOWN;
+                bool isUp = wParam == WM_KEYUP || wParam == WM_SYSKEYUP;
 
                 if (isUp && vkCode == VK_N)
                     _toggleKeyHeld = false;

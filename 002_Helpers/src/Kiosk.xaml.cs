@@ -156,8 +156,7 @@ namespace Secure_Web_Browser
             var iniData = parser.ReadFile(swsIni);
 
             URL = iniData["Settings"]["URL"];
-            var uri = new Uri(URL);
-            webview_browser.Source = uri;
+            webview_browser.Source = new Uri(URL);
         }
 
         private async void webview_browser_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)

@@ -55,8 +55,7 @@ namespace Secure_Web_Browser
             AllowNewWindows = ReadYes(data, "AllowNewWindows");
 
             // Arguments given on the command line override (and are then persisted to) the INI.
-            var (mode, iniChanged) = ApplyArguments(e.Args, data, appMode);
-            appMode = mode;
+            (appMode, bool iniChanged) = ApplyArguments(e.Args, data, appMode);
 
             if (appMode == "Kiosk" && !AcquireKioskMutex())
             {
@@ -116,7 +115,7 @@ namespace Secure_Web_Browser
             try
             {
                 Directory.CreateDirectory(Helpers.SwsPaths.LogsPath);
-                File.AppendAllText(Path.Combine(Helpers.SwsPaths.LogsPath, "swb.log"),
+                File.AppendAllText(Helpers.SwsPaths.LogsFilePath,
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {message}{Environment.NewLine}");
             }
             catch { }
@@ -269,8 +268,7 @@ namespace Secure_Web_Browser
 
             try
             {
-                object conv = System.Windows.Media.ColorConverter.ConvertFromString(hex);
-                if (conv is System.Windows.Media.Color c)
+                if (System.Windows.Media.ColorConverter.ConvertFromString(hex) is System.Windows.Media.Color c)
                 {
                     var brush = new SolidColorBrush(c);
                     brush.Freeze();
